@@ -198,7 +198,7 @@ class CpuStressTester
                             {
                                 // Returning to column 0 overwrites the status line in place.
                                 // Silent mode prints a new line per reading instead.
-                                Console.SetCursorPosition(0, Console.CursorTop);
+                                Console.Write("\r");
                                 Console.Write(message);
                             }
                             else
