@@ -65,7 +65,7 @@ namespace LibreHardwareMonitor.Hardware
         public HwmonCpu(string folder)
         {
             Sensors = Directory.GetFiles(folder, "temp*_input").Order()
-                .Select(file => (ISensor)new HwmonTemperature(file)).ToArray();
+                .Select(file => new HwmonTemperature(file)).ToArray();
         }
 
         public ISensor[] Sensors { get; }

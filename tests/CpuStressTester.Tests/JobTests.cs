@@ -27,12 +27,6 @@ public class JobTests : IDisposable
         start.Environment["HWMON_PATH"] = _hwmon;
         var clock = Stopwatch.StartNew();
         using var process = Process.Start(start)!;
-        if (fileName == "script")
-        {
-            Thread.Sleep(3000);
-            process.StandardInput.Write("q");
-            process.StandardInput.Flush();
-        }
         var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit(30_000))
             process.Kill(true);
@@ -96,7 +90,8 @@ public class JobTests : IDisposable
     public void QAbortsRun()
     {
         Sensor(52000);
-        var run = Run("script", "-qec", $"dotnet {Program} -d 60", "/dev/null");
+        // script gives the program a terminal; Q is typed into it after 3 s.
+        var run = Run("bash", "-c", $"(sleep 3; printf q) | script -qec 'dotnet {Program} -d 60' /dev/null");
         Assert.Equal(0, run.Code);
         int abort = run.Output.IndexOf("Early termination requested...");
         Assert.True(abort > 0, run.Output);
