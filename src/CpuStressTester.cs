@@ -100,13 +100,14 @@ class CpuStressTester
 
         Task.Run(() =>
         {
-            // ReadKey blocks a pool thread until a key arrives. Any key other than Q ends this
-            // watcher without cancelling, so Q is no longer detected afterwards.
-            if (Console.ReadKey(true).Key == ConsoleKey.Q)
-            {
-                Console.WriteLine("\nEarly termination requested...");
-                cts.Cancel();
-            }
+            // ReadKey blocks a pool thread until a key arrives. Keys other than Q are skipped, so
+            // Q aborts the run at any time.
+            while (!token.IsCancellationRequested)
+                if (Console.ReadKey(true).Key == ConsoleKey.Q)
+                {
+                    Console.WriteLine("\nEarly termination requested...");
+                    cts.Cancel();
+                }
         });
         
         Task monitorTask = Task.Run(() => MonitorTemperature(token));
@@ -137,6 +138,9 @@ class CpuStressTester
             // finish, which returns 0.
             return 111; // Code for abnormal termination
         }
+        
+        if (token.IsCancellationRequested)
+            return 1; // Code for a run aborted by the user
         
         Console.WriteLine("Test completed successfully.");
         return 0; // Code for successful termination
@@ -259,10 +263,11 @@ class CpuStressTester
             }, token);
         }
         
-        // WaitAll with the token throws OperationCanceledException when Q cancels, which Main
-        // reports as a user abort. Reaching the threshold ends the workers without cancelling, so
-        // that path returns normally.
+        // A Q press throws OperationCanceledException here, even when the workers end before
+        // WaitAll sees the cancel, and Main reports it as a user abort. Reaching the threshold
+        // ends the workers without cancelling, so that path returns normally.
         Task.WaitAll(tasks, token);
+        token.ThrowIfCancellationRequested();
         stopwatch.Stop();
     }
 }

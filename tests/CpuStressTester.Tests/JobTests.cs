@@ -92,7 +92,7 @@ public class JobTests : IDisposable
         Sensor(52000);
         // script gives the program a terminal; Q is typed into it after 3 s.
         var run = Run("bash", "-c", $"(sleep 3; printf q) | script -qec 'dotnet {Program} -d 60' /dev/null");
-        Assert.Equal(0, run.Code);
+        Assert.Equal(1, run.Code);
         int abort = run.Output.IndexOf("Early termination requested...");
         Assert.True(abort > 0, run.Output);
         // Readings show while the run goes on, not only once the key is pressed.
